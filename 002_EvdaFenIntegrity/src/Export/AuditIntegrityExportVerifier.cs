@@ -47,7 +47,7 @@ public static class AuditIntegrityExportVerifier
         PublishedAuditAnchor? anchor = null;
         // The source must be decided before the ??= below replaces a null anchorJson with the
         // archive's copy; after that the two can no longer be told apart.
-        var anchorSource = anchorJson is not null ? AnchorSource.CallerSupplied : AnchorSource.InArchive;
+        var anchorSource = anchorJson is not null ? AnchorSource.Supplied : AnchorSource.Bundled;
         anchorJson ??= export.AnchorJson;
 
         if (anchorJson is not null)
