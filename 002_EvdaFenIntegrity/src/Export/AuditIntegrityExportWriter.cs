@@ -33,7 +33,7 @@ public static class AuditIntegrityExportWriter
         await WriteTextEntryAsync(archive, "README.txt",
                 AuditIntegrityExportReadme.Build(
                     chainKey,
-                    verificationGuideUrl ?? "https://trust.verifier.example/verification",
+                    verificationGuideUrl ?? AuditIntegrityExportFormat.DefaultVerificationGuideUrl,
                     startAnchor is not null),
                 ct);
 
