@@ -82,8 +82,8 @@ internal sealed class TestExports : IDisposable
         return Export(name, events, Anchor(events[^1], count));
     }
 
-    /// <summary>Rewrites one entry of an export in place.</summary>
-    public static void Edit(string zipPath, string entryName, Func<string, string> change)
+    /// <summary>Rewrites one entry of an export in place; a change to null removes it.</summary>
+    public static void Edit(string zipPath, string entryName, Func<string, string?> change)
     {
         using var archive = ZipFile.Open(zipPath, ZipArchiveMode.Update);
         var entry = archive.GetEntry(entryName)!;
@@ -91,8 +91,11 @@ internal sealed class TestExports : IDisposable
         using (var reader = new StreamReader(entry.Open()))
             text = reader.ReadToEnd();
         entry.Delete();
-        using var writer = new StreamWriter(archive.CreateEntry(entryName).Open());
-        writer.Write(change(text));
+        if (change(text) is { } changed)
+        {
+            using var writer = new StreamWriter(archive.CreateEntry(entryName).Open());
+            writer.Write(changed);
+        }
     }
 
     /// <summary>Runs evdafen-verify as the command line does, with the memory in this folder.</summary>
