@@ -95,6 +95,9 @@ public static class AuditAnchorPublication
             // Without signedPayload every field is required; the first missing or malformed one,
             // in this order, names the error.
             var anchoredAt = StrictJson.StringField(root, "anchoredAt") ?? throw AnchorFieldError("anchoredAt");
+            if (!DateTimeOffset.TryParse(anchoredAt, CultureInfo.InvariantCulture,
+                    DateTimeStyles.AdjustToUniversal, out var anchoredAtValue))
+                throw AnchorFieldError("anchoredAt");
 
             var chainKey = StrictJson.StringField(root, "chainKey") ?? throw AnchorFieldError("chainKey");
 
@@ -107,9 +110,7 @@ public static class AuditAnchorPublication
 
             // AnchoredAtText keeps the file's anchoredAt string exactly as written.
             return new PublishedAuditAnchor(anchorId,
-                new AuditAnchorPayload(chainKey, head, headIngestSeq, eventCount,
-                    DateTimeOffset.TryParse(anchoredAt, CultureInfo.InvariantCulture,
-                        DateTimeStyles.AdjustToUniversal, out var parsed) ? parsed : default),
+                new AuditAnchorPayload(chainKey, head, headIngestSeq, eventCount, anchoredAtValue),
                 ValuesFromSignedBytes: false, AnchoredAtText: anchoredAt);
         }
     }

@@ -98,7 +98,6 @@ public sealed class ChainAndExportTests : IDisposable
         Assert.DoesNotContain("start-anchor.json", full);
         Assert.Contains("start-anchor.json  kontrollpunkten den här sträckan fortsätter från", stretch);
         Assert.Contains("start-anchor.json  the checkpoint this stretch continues from", stretch);
-        Assert.Contains("bash verify-anchor.sh start-anchor.json nyckel.pem", stretch);
         Assert.Contains("bash verify-anchor.sh start-anchor.json key.pem", stretch);
         Assert.Contains("Kedja: chain-1\n", full);
         Assert.Contains("Chain: chain-1\n", full);

@@ -64,13 +64,13 @@ public static class AuditIntegrityExportReadme
         Line("VILL NI HELLRE KÖRA VARJE KONTROLL FÖR SIG");
         Line();
         Line("  1. Är kontrollpunkten signerad av Branevo? Kräver bara openssl och jq.");
-        Line("       bash verify-anchor.sh anchor.json nyckel.pem");
+        Line("       bash verify-anchor.sh anchor.json key.pem");
         // This conditional pair sits inside step 1, so the fingerprint line that follows applies
         // to one checkpoint or to both.
         if (isSegment)
         {
             Line("     Kör den på BÅDA kontrollpunkterna — sträckan vilar på dem båda:");
-            Line("       bash verify-anchor.sh start-anchor.json nyckel.pem");
+            Line("       bash verify-anchor.sh start-anchor.json key.pem");
         }
 
         Line("     Jämför fingeravtrycket som skrivs ut med det som står på portalen.");

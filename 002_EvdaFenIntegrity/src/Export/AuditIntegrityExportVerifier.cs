@@ -29,7 +29,7 @@ public static class AuditIntegrityExportVerifier
         catch (AuditIntegrityExportFormatException ex)
         {
             // Not an export at all: there is no manifest to name in the report.
-            return new ReportBuilder(null).Fail(IntegrityCheckId.Format, ex.Message);
+            return new ReportBuilder(null) { SignatureChecked = publishedKeyPem is not null }.Fail(IntegrityCheckId.Format, ex.Message);
         }
 
         using (export)
@@ -43,7 +43,9 @@ public static class AuditIntegrityExportVerifier
         IReadOnlyList<RememberedCheckpoint>? remembered = null)
     {
         var manifest = export.Manifest;
-        var report = new ReportBuilder(manifest);
+        // This is set before any failure can occur, so Fail and WalkCompleted know whether to
+        // record the signature as passed, and Build does not say no key was given.
+        var report = new ReportBuilder(manifest) { SignatureChecked = publishedKeyPem is not null };
         PublishedAuditAnchor? anchor = null;
         // The source must be decided before the ??= below replaces a null anchorJson with the
         // archive's copy; after that the two can no longer be told apart.
@@ -108,9 +110,6 @@ public static class AuditIntegrityExportVerifier
                 $"the manifest says the export continues from ingestSeq {fromIngestSeq}, but it carries no " +
                 "start-anchor.json to continue from");
 
-        // This is set before any failure can occur, so Fail and WalkCompleted know whether to
-        // record the signature as passed.
-        report.SignatureChecked = publishedKeyPem is not null;
         if (publishedKeyPem is not null)
         {
             var embedded = AuditAnchorSignature.PemBlocks(publishedKeyPem);
