@@ -154,10 +154,11 @@ public static class VerdictHeadline
 
     private static string Moment(AuditIntegrityVerificationReport report)
     {
-        // "2026-05-12T14:03:00Z" -> "2026-05-12 14:03 UTC"
-        string? raw = report.Anchor?.AnchoredAtText;
-        // Length 16 and the 'T' at index 10 keep the slices below in range. A missing anchor or
-        // any other shape prints "?".
+        // The anchoring time in UTC, as a file without signedPayload may show it with another
+        // offset: "2026-05-12T14:03:00.0000000Z" -> "2026-05-12 14:03 UTC"
+        string? raw = report.Anchor?.Payload.AnchoredAt.UtcDateTime.ToString("O", System.Globalization.CultureInfo.InvariantCulture);
+        // Length 16 and the 'T' at index 10 keep the slices below in range. A missing anchor
+        // prints "?".
         if (raw is null || raw.Length < 16 || raw[10] != 'T')
         {
             return "?";
