@@ -68,7 +68,7 @@ Exit status: 0 verified, 1 not verified, 3 consistent but not anchored,
     {
         string? exportPath = null;
         string? anchorPath = null;
-        string? others = null;
+        string? keyPath = null;
         string? language = null;
         string? reportPath = null;
         string? memoryPath = null;
@@ -93,8 +93,8 @@ Exit status: 0 verified, 1 not verified, 3 consistent but not anchored,
                     break;
                 // --key and the second positional share one slot, so giving both is rejected like
                 // a repeat.
-                case "--key" when i + 1 < args.Length && others is null:
-                    others = args[++i];
+                case "--key" when i + 1 < args.Length && keyPath is null:
+                    keyPath = args[++i];
                     break;
                 case "--lang" when i + 1 < args.Length && language is null:
                     language = args[++i];
@@ -112,8 +112,8 @@ Exit status: 0 verified, 1 not verified, 3 consistent but not anchored,
                 case { } positional when !positional.StartsWith('-') && exportPath is null:
                     exportPath = positional;
                     break;
-                case { } positional when !positional.StartsWith('-') && others is null:
-                    others = positional;
+                case { } positional when !positional.StartsWith('-') && keyPath is null:
+                    keyPath = positional;
                     break;
                 default:
                     error.Write(Usage.ReplaceLineEndings("\n") + "\n");
@@ -137,9 +137,9 @@ Exit status: 0 verified, 1 not verified, 3 consistent but not anchored,
         }
 
         string? publicKeyPem = null;
-        if (others is not null && !TryReadUtf8(others, out publicKeyPem))
+        if (keyPath is not null && !TryReadUtf8(keyPath, out publicKeyPem))
         {
-            error.Write($"error: cannot read {Display(others)} as UTF-8 text\n");
+            error.Write($"error: cannot read {Display(keyPath)} as UTF-8 text\n");
             return CouldNotRun;
         }
 

@@ -148,7 +148,7 @@ public static class AuditIntegrityExportVerifier
             .ToList();
         // Only ingestSeqs that some checkpoint ends at are recorded in seen, so the dictionary
         // stays small however long the export is.
-        var belts = toCompare.Select(c => c.HeadIngestSeq).ToHashSet();
+        var checkpointHeads = toCompare.Select(c => c.HeadIngestSeq).ToHashSet();
         // ingestSeq -> the event's hash and this export's count of events up to it,
         // for comparing the checkpoints remembered from before.
         var seen = new Dictionary<long, (string HeadEventHash, long Count)>();
@@ -208,7 +208,7 @@ public static class AuditIntegrityExportVerifier
 
             // Convert.ToHexString gives uppercase hex, so every comparison with stored hashes
             // ignores case.
-            if (belts.Contains(ev.IngestSeq))
+            if (checkpointHeads.Contains(ev.IngestSeq))
                 seen[ev.IngestSeq] = (Convert.ToHexString(ev.EventHash), eventsWalked);
             // Only the event at the anchored ingestSeq is bound to the anchor; the count is
             // checked after the walk.
