@@ -28,7 +28,7 @@ public static class VerdictHeadline
         return AuditIntegrityExportFormat.NormalizeReaderLanguage(requested)
             ?? AuditIntegrityExportFormat.NormalizeReaderLanguage(manifest?.ReaderLanguage)
             ?? AuditIntegrityExportFormat.NormalizeReaderLanguage(OperatingSystemLanguage())
-            ?? "en";
+            ?? AuditIntegrityExportFormat.DefaultReaderLanguage;
     }
 
     private static string? OperatingSystemLanguage()

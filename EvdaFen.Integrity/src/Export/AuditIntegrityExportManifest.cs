@@ -12,13 +12,13 @@ namespace EvdaFen.Integrity.Export;
 public sealed record AuditIntegrityExportManifest
 {
     /// <summary>Always <c>evdafen-integrity-export</c>; present so a stray file is recognisable.</summary>
-    public string Kind { get; init; } = "evdafen-integrity-export";
+    public string Kind { get; init; } = AuditIntegrityExportFormat.Kind;
 
     /// <summary>
     /// Format revision. A reader checks this and refuses a revision it does not
     /// understand rather than guessing.
     /// </summary>
-    public int FormatVersion { get; init; } = 1;
+    public int FormatVersion { get; init; } = AuditIntegrityExportFormat.Version;
 
     /// <summary>The hash chain exported.</summary>
     public required string ChainKey { get; init; }
@@ -139,9 +139,9 @@ public sealed class AuditIntegrityExportReader : IDisposable
             // The manifest is read into memory because it is small. events.ndjson is only checked
             // for presence, so a large events file is never buffered at open; ReadEvents and
             // ComputeEventsSha256 stream it later.
-            var manifestBytes = ReadBytes(archive, "manifest.json")
+            var manifestBytes = ReadBytes(archive, AuditIntegrityExportFormat.ManifestEntry)
                 ?? throw new AuditIntegrityExportFormatException("the export has no manifest.json");
-            if (archive.GetEntry("events.ndjson") is null)
+            if (archive.GetEntry(AuditIntegrityExportFormat.EventsEntry) is null)
             {
                 throw new AuditIntegrityExportFormatException("the export has no events.ndjson");
             }
@@ -151,13 +151,13 @@ public sealed class AuditIntegrityExportReader : IDisposable
             var manifest = ParseManifest(manifestBytes);
             // Both anchors are optional: an absent entry gives null, while an empty entry gives an
             // empty array and is still decoded.
-            var anchorBytes = ReadBytes(archive, "anchor.json");
-            var startAnchorBytes = ReadBytes(archive, "start-anchor.json");
+            var anchorBytes = ReadBytes(archive, AuditIntegrityExportFormat.AnchorEntry);
+            var startAnchorBytes = ReadBytes(archive, AuditIntegrityExportFormat.StartAnchorEntry);
             return new AuditIntegrityExportReader(
                 archive,
                 manifest,
-                anchorBytes is null ? null : DecodeOrThrow(anchorBytes, "anchor.json"),
-                startAnchorBytes is null ? null : DecodeOrThrow(startAnchorBytes, "start-anchor.json"));
+                anchorBytes is null ? null : DecodeOrThrow(anchorBytes, AuditIntegrityExportFormat.AnchorEntry),
+                startAnchorBytes is null ? null : DecodeOrThrow(startAnchorBytes, AuditIntegrityExportFormat.StartAnchorEntry));
         }
         catch (InvalidDataException)
         {
@@ -184,7 +184,7 @@ public sealed class AuditIntegrityExportReader : IDisposable
         // ReadEvents is called, and errors appear during enumeration. Each enumeration opens a
         // fresh stream, so events can be read more than once. The null-forgiving operator relies
         // on Open having checked that the entry exists.
-        using var stream = _archive.GetEntry("events.ndjson")!.Open();
+        using var stream = _archive.GetEntry(AuditIntegrityExportFormat.EventsEntry)!.Open();
         // Every line counts, blank ones too. A blank line in the middle of the file fails as
         // invalid JSON, so its number still matches what an editor shows.
         var lineNumber = 0;
@@ -211,7 +211,7 @@ public sealed class AuditIntegrityExportReader : IDisposable
     /// </summary>
     public string ComputeEventsSha256()
     {
-        using var stream = _archive.GetEntry("events.ndjson")!.Open();
+        using var stream = _archive.GetEntry(AuditIntegrityExportFormat.EventsEntry)!.Open();
         // This hashes the entry's bytes exactly as stored, line endings included. A CRLF copy
         // therefore hashes differently even though ReadEvents reads it the same. The lowercase hex
         // matches the manifest's form for a plain string comparison.
@@ -298,7 +298,7 @@ public sealed class AuditIntegrityExportReader : IDisposable
 
     private static AuditIntegrityExportManifest ParseManifest(byte[] bytes)
     {
-        var text = DecodeOrThrow(bytes, "manifest.json");
+        var text = DecodeOrThrow(bytes, AuditIntegrityExportFormat.ManifestEntry);
         JsonDocument document;
         try
         {
@@ -323,7 +323,7 @@ public sealed class AuditIntegrityExportReader : IDisposable
 
             // Kind is checked before version, so an unrelated JSON file is reported as not an
             // export rather than as an unsupported version.
-            if (StrictJson.StringField(root, "kind") != "evdafen-integrity-export")
+            if (StrictJson.StringField(root, "kind") != AuditIntegrityExportFormat.Kind)
             {
                 throw new AuditIntegrityExportFormatException(
                     "the file is not a Evdafen integrity export");
@@ -332,7 +332,7 @@ public sealed class AuditIntegrityExportReader : IDisposable
             var formatVersion = StrictJson.IntegerField(root, "formatVersion")
                 ?? throw ManifestFieldError("formatVersion");
             // Only revision 1 is read; every other value is refused, including 0 and negatives.
-            if (formatVersion != 1)
+            if (formatVersion != AuditIntegrityExportFormat.Version)
             {
                 throw new AuditIntegrityExportFormatException(
                     $"format version {formatVersion} is not supported by this verifier " +

@@ -30,7 +30,7 @@ public static class AuditIntegrityExportWriter
 
         // leaveOpen keeps the caller's stream usable after disposal finishes the zip.
         using var archive = new ZipArchive(destination, ZipArchiveMode.Create, leaveOpen: true);
-        await WriteTextEntryAsync(archive, "README.txt",
+        await WriteTextEntryAsync(archive, AuditIntegrityExportFormat.ReadmeEntry,
                 AuditIntegrityExportReadme.Build(
                     chainKey,
                     verificationGuideUrl ?? AuditIntegrityExportFormat.DefaultVerificationGuideUrl,
@@ -42,7 +42,7 @@ public static class AuditIntegrityExportWriter
         long? last = null;
         byte[]? head = null;
         using var sha256 = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        await using (var entry = archive.CreateEntry("events.ndjson").Open())
+        await using (var entry = archive.CreateEntry(AuditIntegrityExportFormat.EventsEntry).Open())
         {
             var line = new ArrayBufferWriter<byte>();
             await foreach (var auditEvent in events.WithCancellation(ct))
@@ -67,9 +67,9 @@ public static class AuditIntegrityExportWriter
         }
 
         if (anchor is not null)
-            await WriteTextEntryAsync(archive, "anchor.json", AuditAnchorPublication.ToJson(anchor), ct);
+            await WriteTextEntryAsync(archive, AuditIntegrityExportFormat.AnchorEntry, AuditAnchorPublication.ToJson(anchor), ct);
         if (startAnchor is not null)
-            await WriteTextEntryAsync(archive, "start-anchor.json",
+            await WriteTextEntryAsync(archive, AuditIntegrityExportFormat.StartAnchorEntry,
                     AuditAnchorPublication.ToJson(startAnchor), ct);
 
         // The manifest is written last because the count, sequence range and digest are only known
@@ -89,7 +89,7 @@ public static class AuditIntegrityExportWriter
             UnchainedEventCount = unchainedEventCount,
             ReaderLanguage = AuditIntegrityExportFormat.NormalizeReaderLanguage(readerLanguage)
         };
-        await WriteTextEntryAsync(archive, "manifest.json",
+        await WriteTextEntryAsync(archive, AuditIntegrityExportFormat.ManifestEntry,
                 JsonSerializer.Serialize(manifest, AuditIntegrityExportFormat.ManifestJsonOptions), ct);
         return manifest;
     }
