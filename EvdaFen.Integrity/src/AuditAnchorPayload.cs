@@ -4,7 +4,7 @@ using System.Text;
 namespace EvdaFen.Integrity;
 
 /// <summary>
-/// What the orchestrator signs: the chain's head at a point in time (M4 v1 PKI anchor). `ChainKey`
+/// What the orchestrator signs: the chain's head at a point in time. `ChainKey`
 /// scopes the anchor to one tenant/registry chain over the fixed Evdafen schema; `HeadEventHash`
 /// is that chain's HeadEventHash at sign time (32 bytes); `HeadIngestSeq` is the source chain_seq of
 /// the event whose hash IS the head — the legacy-join key (NOT a destination-table seq: migration

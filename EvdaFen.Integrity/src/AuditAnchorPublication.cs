@@ -68,10 +68,8 @@ public static class AuditAnchorPublication
             if (root.TryGetProperty("anchorId", out var anchorIdElement) &&
                 anchorIdElement.ValueKind is not JsonValueKind.Null)
             {
-                var id = StrictJson.IntegerField(root, "anchorId") ??
-                         throw AnchorFieldError("anchorId");
-
-                anchorId = id;
+                anchorId = StrictJson.IntegerField(root, "anchorId") ??
+                           throw AnchorFieldError("anchorId");
             }
 
             // When signedPayload is present, the file's own chainKey, headEventHash,

@@ -341,7 +341,7 @@ public sealed class AuditIntegrityExportReader : IDisposable
 
             // ExportedAt falls back to the default value instead of failing. Optional fields stay
             // null when StrictJson gives null, except the unchained count, which becomes 0.
-            var manifest = new AuditIntegrityExportManifest
+            return new AuditIntegrityExportManifest
             {
                 ChainKey = StrictJson.StringField(root, "chainKey") ?? throw ManifestFieldError("chainKey"),
                 ExportedAt = root.TryGetProperty("exportedAt", out var e)
@@ -362,7 +362,6 @@ public sealed class AuditIntegrityExportReader : IDisposable
                 ReaderLanguage = AuditIntegrityExportFormat.NormalizeReaderLanguage(
                     StrictJson.StringField(root, "readerLanguage")),
             };
-            return manifest;
         }
     }
 
