@@ -25,11 +25,11 @@ public static class CheckpointMemory
             : [];
 
     /// <summary>
-    /// Adds a verified report's anchor to the file, unless a checkpoint of the same chain and head
-    /// is already there. True only when one was added; a file that cannot be written adds nothing
-    /// and leaves the verdict as it is.
+    /// Adds a verified report's anchor to the checkpoints loaded from the file and writes them back,
+    /// unless a checkpoint of the same chain and head is already there. True only when one was
+    /// added; a file that cannot be written adds nothing and leaves the verdict as it is.
     /// </summary>
-    public static bool Remember(string path, AuditIntegrityVerificationReport report)
+    public static bool Remember(string path, List<RememberedCheckpoint> checkpoints, AuditIntegrityVerificationReport report)
     {
         if (report.Verdict != IntegrityVerdict.Verified || report.Anchor is not { } anchor)
         {
@@ -37,7 +37,6 @@ public static class CheckpointMemory
         }
 
         var payload = anchor.Payload;
-        var checkpoints = Load(path);
         if (checkpoints.Any(c => c.ChainKey == payload.ChainKey && c.HeadIngestSeq == payload.HeadIngestSeq))
         {
             return false;

@@ -155,16 +155,10 @@ public static class VerdictHeadline
     private static string Moment(AuditIntegrityVerificationReport report)
     {
         // The anchoring time in UTC, as a file without signedPayload may show it with another
-        // offset: "2026-05-12T14:03:00.0000000Z" -> "2026-05-12 14:03 UTC"
-        string? raw = report.Anchor?.Payload.AnchoredAt.UtcDateTime.ToString("O", System.Globalization.CultureInfo.InvariantCulture);
-        // Length 16 and the 'T' at index 10 keep the slices below in range. A missing anchor
-        // prints "?".
-        if (raw is null || raw.Length < 16 || raw[10] != 'T')
-        {
-            return "?";
-        }
-
-        return ReportRenderer.AsciiOnly(raw[..10] + " " + raw[11..16] + " UTC");
+        // offset: 2026-05-12T16:03:00+02:00 -> "2026-05-12 14:03 UTC". A missing anchor prints "?".
+        return report.Anchor is { } anchor
+            ? anchor.Payload.AnchoredAt.UtcDateTime.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture) + " UTC"
+            : "?";
     }
 
     /// <summary>

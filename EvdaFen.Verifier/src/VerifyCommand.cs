@@ -170,7 +170,7 @@ Exit status: 0 verified, 1 not verified, 3 consistent but not anchored,
         output.Write(text);
 
         // This message goes to output only. It is not part of the text that --report saves.
-        if (remember && CheckpointMemory.Remember(memoryPath, report))
+        if (remember && CheckpointMemory.Remember(memoryPath, remembered, report))
         {
             output.Write(headlineLanguage == "sv"
                 ? $"\nKontrollpunkten är nu ihågkommen i {Display(memoryPath)}, och nästa export hålls mot den.\n"
